@@ -1,0 +1,103 @@
+using System;
+using System.IO;
+using System.Xml.Serialization;
+using System.Threading;
+using System.Security.AccessControl;
+using System.Security.Principal;
+
+namespace FaxHistoryManagerLib
+{
+    public class XmlSerializationManager
+    {
+        /// <summary>
+        /// Save as *.xml
+        /// </summary>
+        /// <param name="filePath"></param>
+        /// <param name="obj"></param>
+        public static void Object2Xml(string filePath, object obj)
+        {
+            using (StreamWriter writer = new StreamWriter(filePath))
+            {
+                XmlSerializer serializer = new XmlSerializer(obj.GetType());
+                serializer.UnknownNode += new XmlNodeEventHandler(serializer_unKnownNode);
+                serializer.UnknownAttribute += new XmlAttributeEventHandler(serializer_unKnownAttribute);
+                try
+                {
+                    serializer.Serialize(writer, obj);
+                }
+                catch (System.InvalidOperationException e)
+                {
+                    string message = e.Message;
+                    return;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Load from Xml
+        /// </summary>
+        /// <param name="filePath"></param>
+        /// <param name="type"></param>
+        /// <returns></returns>
+        public static object Xml2Object(string filePath, Type type)
+        {
+            if (!File.Exists(filePath))
+            {
+                return null;
+            }
+
+            try
+            {
+                object obj = new object();
+                using (FileStream fileStream = new FileStream(filePath, FileMode.Open))
+                {
+                    XmlSerializer serializer = new XmlSerializer(type);
+                    serializer.UnknownNode += new XmlNodeEventHandler(serializer_unKnownNode);
+                    serializer.UnknownAttribute += new XmlAttributeEventHandler(serializer_unKnownAttribute);
+                    try
+                    {
+                        obj = serializer.Deserialize(fileStream);
+                    }
+                    catch (System.InvalidOperationException ex)
+                    {
+                        string err = ex.Message;
+
+                        string fileName = Path.GetFileNameWithoutExtension(filePath);
+                        string bPath = filePath.Replace(fileName, fileName + "_bk");
+                        fileStream.Close();
+                        return Xml2Object(bPath, type);
+                    }
+                }
+                //Backup檔  改掉檔名並修改權限
+                if (Path.GetFileNameWithoutExtension(filePath).EndsWith("_bk"))
+                {
+                    string xPath = filePath.Replace("_bk", "");
+                    File.Delete(xPath);
+                    File.Copy(filePath, xPath, true);
+                    File.SetAttributes(xPath, FileAttributes.Normal);
+                    FileInfo kk = new FileInfo(xPath);
+                    System.Security.AccessControl.FileSecurity fSecurity = kk.GetAccessControl();
+                    System.Security.Principal.SecurityIdentifier worldSid = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null);
+                    System.Security.Principal.SecurityIdentifier sid = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinUsersSid, null);
+                    fSecurity.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(worldSid, System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+                    fSecurity.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(sid, System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+                    kk.SetAccessControl(fSecurity);
+                }
+                return obj;
+            }
+            catch (Exception ex)
+            {
+                Thread.Sleep(1000);
+                return Xml2Object(filePath, type);
+            }
+        }
+
+        protected static void serializer_unKnownNode(object sender, XmlNodeEventArgs e)
+        {
+        }
+        protected static void serializer_unKnownAttribute(object sender, XmlAttributeEventArgs e)
+        {
+        }
+
+    }
+}
