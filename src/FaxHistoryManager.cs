@@ -388,9 +388,6 @@ namespace FaxHistoryManagerLib
         /// </summary>
         public void WriteXml(XmlWriter writer)
         {
-            writer.WriteStartDocument();
-            writer.WriteStartElement(XMLNodeConst.XmlRoot);
-
             writer.WriteStartElement(XMLNodeConst.XmlHistoryManagerElement);
 
             foreach (FaxItem item in _history)
@@ -407,6 +404,7 @@ namespace FaxHistoryManagerLib
                 writer.WriteAttributeString(XMLNodeConst.UploadStatusId, item.UploadStatusId);
                 //User Node
                 writer.WriteStartElement(XMLNodeConst.UserNode);
+                writer.WriteAttributeString(XMLNodeConst.UserName, Environment.UserName);
                 writer.WriteAttributeString(XMLNodeConst.UnRead, item.UnRead.ToString());
                 writer.WriteAttributeString(XMLNodeConst.Flag, item.Flag.ToString());
                 writer.WriteEndElement();
@@ -424,8 +422,6 @@ namespace FaxHistoryManagerLib
             }
 
             writer.WriteEndElement();
-            writer.WriteEndElement();
-            writer.WriteEndDocument();
         }
     }
 

@@ -75,13 +75,7 @@ namespace FaxHistoryManagerLib
                     File.Delete(xPath);
                     File.Copy(filePath, xPath, true);
                     File.SetAttributes(xPath, FileAttributes.Normal);
-                    FileInfo kk = new FileInfo(xPath);
-                    System.Security.AccessControl.FileSecurity fSecurity = kk.GetAccessControl();
-                    System.Security.Principal.SecurityIdentifier worldSid = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null);
-                    System.Security.Principal.SecurityIdentifier sid = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinUsersSid, null);
-                    fSecurity.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(worldSid, System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-                    fSecurity.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(sid, System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-                    kk.SetAccessControl(fSecurity);
+                    new ModifyFaxHistory(xPath).SetEveryone(xPath);
                 }
                 return obj;
             }
