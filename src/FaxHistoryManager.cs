@@ -437,7 +437,7 @@ namespace FaxHistoryManagerLib
         {
             _path = path;
             var fileName = Path.GetFileNameWithoutExtension(_path);
-            _bpath = _path.Replace(fileName, fileName + "_bk");
+            _bpath = _path.Insert(_path.Length - Path.GetExtension(_path).Length, "_bk");
         }
 
         #region PublicMethod
@@ -518,6 +518,8 @@ namespace FaxHistoryManagerLib
                 foreach (string path in xPath)
                 {
                     XmlNode node = doc.SelectSingleNode(path);
+                    if (node == null)
+                        continue;
                     XmlElement xe = doc.CreateElement("User");
                     node.AppendChild(xe);
                     xe.SetAttribute("Name", Environment.UserName);
@@ -608,7 +610,7 @@ namespace FaxHistoryManagerLib
             try
             {
                 //Find the node of this file
-                string lastAttribute = string.Format("FaxHistorys/HistoryManager/FaxItem[@Filename='{0}']", item.Filename.Replace("'", "&apos;"));
+                string lastAttribute = string.Format(item.Filename.Contains("'") ? "FaxHistorys/HistoryManager/FaxItem[@Filename=\"{0}\"]" : "FaxHistorys/HistoryManager/FaxItem[@Filename='{0}']", item.Filename);
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
                 doc.Load(_path);
@@ -686,7 +688,7 @@ namespace FaxHistoryManagerLib
             //Delete node
             if (!outdate)
             {
-                string xpath = string.Format("FaxHistorys/HistoryManager/FaxItem[@Filename='{0}']", filename.Replace("'", "&apos;"));
+                string xpath = string.Format(filename.Contains("'") ? "FaxHistorys/HistoryManager/FaxItem[@Filename=\"{0}\"]" : "FaxHistorys/HistoryManager/FaxItem[@Filename='{0}']", filename);
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
                 try
@@ -730,7 +732,7 @@ namespace FaxHistoryManagerLib
                         break;
                     }
                 }
-                string path = string.Format("FaxHistorys/HistoryManager/FaxItem[@Filename='{0}']", fax.Filename.Replace("'", "&apos;"));
+                string path = string.Format(fax.Filename.Contains("'") ? "FaxHistorys/HistoryManager/FaxItem[@Filename=\"{0}\"]" : "FaxHistorys/HistoryManager/FaxItem[@Filename='{0}']", fax.Filename);
                 listPath.Add(path);
             }
 
@@ -744,7 +746,8 @@ namespace FaxHistoryManagerLib
                 foreach(string path in listPath)
                 {
                     XmlNode node = doc.SelectSingleNode(path);
-                    node.ParentNode.RemoveChild(node);
+                    if (node != null)
+                        node.ParentNode.RemoveChild(node);
                 }
                 SaveXml(_path, doc);
                 //backup file

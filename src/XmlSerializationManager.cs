@@ -28,7 +28,7 @@ namespace FaxHistoryManagerLib
                 catch (System.InvalidOperationException e)
                 {
                     string message = e.Message;
-                    return;
+                    throw;
                 }
             }
         }
@@ -38,8 +38,9 @@ namespace FaxHistoryManagerLib
         /// </summary>
         /// <param name="filePath"></param>
         /// <param name="type"></param>
+        /// <param name="retries">times a failed load is tried again, one second apart</param>
         /// <returns></returns>
-        public static object Xml2Object(string filePath, Type type)
+        public static object Xml2Object(string filePath, Type type, int retries = 3)
         {
             if (!File.Exists(filePath))
             {
@@ -63,7 +64,7 @@ namespace FaxHistoryManagerLib
                         string err = ex.Message;
 
                         string fileName = Path.GetFileNameWithoutExtension(filePath);
-                        string bPath = filePath.Replace(fileName, fileName + "_bk");
+                        string bPath = filePath.Insert(filePath.Length - Path.GetExtension(filePath).Length, "_bk");
                         fileStream.Close();
                         return Xml2Object(bPath, type);
                     }
@@ -71,7 +72,7 @@ namespace FaxHistoryManagerLib
                 //Backup檔  改掉檔名並修改權限
                 if (Path.GetFileNameWithoutExtension(filePath).EndsWith("_bk"))
                 {
-                    string xPath = filePath.Replace("_bk", "");
+                    string xPath = filePath.Remove(filePath.Length - Path.GetExtension(filePath).Length - 3, 3);
                     File.Delete(xPath);
                     File.Copy(filePath, xPath, true);
                     File.SetAttributes(xPath, FileAttributes.Normal);
@@ -81,8 +82,10 @@ namespace FaxHistoryManagerLib
             }
             catch (Exception ex)
             {
+                if (retries <= 0)
+                    return null;
                 Thread.Sleep(1000);
-                return Xml2Object(filePath, type);
+                return Xml2Object(filePath, type, retries - 1);
             }
         }
 

@@ -129,7 +129,7 @@ namespace FaxHistoryManagerLib.Tests
                 modify.WriteHistory(NewItem(name));
 
             modify.DeleteHistory("fax1");
-            modify.DeleteHistory(new List<FaxItem> { NewItem("fax2") });
+            modify.DeleteHistory(new List<FaxItem> { NewItem("fax2"), NewItem("missing") });
             string before = File.ReadAllText(_path);
             modify.DeleteHistory("missing");
 
@@ -171,6 +171,7 @@ namespace FaxHistoryManagerLib.Tests
             Assert.True(saved.Manager.History[0].UnRead);
             Assert.False(saved.Manager.History[1].UnRead);
             Assert.True(saved.Manager.History[1].Flag);
+            Assert.Throws<InvalidOperationException>(() => XmlSerializationManager.Object2Xml(savedPath, new List<object> { NewItem("fax3") }));
         }
 
         [Fact]
@@ -189,6 +190,13 @@ namespace FaxHistoryManagerLib.Tests
             File.Delete(_backupPath);
             File.WriteAllText(_path, "<FaxHistorys><HistoryManager><FaxItem");
             Assert.Equal(0, new FaxHistoryManager().InitHistory(_path));
+
+            using (new FileStream(_path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+                load = Task.Run(() => new FaxHistoryManager().InitHistory(_path));
+                Assert.Same(load, await Task.WhenAny(load, Task.Delay(TimeSpan.FromSeconds(10))));
+                Assert.Equal(0, await load);
+            }
         }
     }
 }
