@@ -437,7 +437,7 @@ namespace FaxHistoryManagerLib
         {
             _path = path;
             var fileName = Path.GetFileNameWithoutExtension(_path);
-            _bpath = _path.Insert(_path.Length - Path.GetExtension(_path).Length, "_bk");
+            _bpath = Path.Combine(Path.GetDirectoryName(_path), fileName + "_bk" + Path.GetExtension(_path));
         }
 
         #region PublicMethod

@@ -64,7 +64,7 @@ namespace FaxHistoryManagerLib
                         string err = ex.Message;
 
                         string fileName = Path.GetFileNameWithoutExtension(filePath);
-                        string bPath = filePath.Insert(filePath.Length - Path.GetExtension(filePath).Length, "_bk");
+                        string bPath = Path.Combine(Path.GetDirectoryName(filePath), fileName + "_bk" + Path.GetExtension(filePath));
                         fileStream.Close();
                         return Xml2Object(bPath, type);
                     }
