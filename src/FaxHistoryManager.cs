@@ -587,17 +587,17 @@ namespace FaxHistoryManagerLib
         /// <param name="item"></param>
         public void WriteHistory(FaxItem item)
         {
-            XmlDocument backupDoc = new XmlDocument();
+            XmlDocument newDoc = new XmlDocument();
             //if file don't exist, it will crete a new one.
             if (!File.Exists(_path))
             {
-                XmlDeclaration firstNode = backupDoc.CreateXmlDeclaration("1.0", "utf-8", null);
-                backupDoc.AppendChild(firstNode);
-                XmlElement root = backupDoc.CreateElement("FaxHistorys");
-                backupDoc.AppendChild(root);
-                XmlElement xe = backupDoc.CreateElement("HistoryManager");
+                XmlDeclaration firstNode = newDoc.CreateXmlDeclaration("1.0", "utf-8", null);
+                newDoc.AppendChild(firstNode);
+                XmlElement root = newDoc.CreateElement("FaxHistorys");
+                newDoc.AppendChild(root);
+                XmlElement xe = newDoc.CreateElement("HistoryManager");
                 root.AppendChild(xe);
-                SaveXml(_path, backupDoc);
+                SaveXml(_path, newDoc);
             }
 
             SetEveryone(_path);
@@ -610,11 +610,11 @@ namespace FaxHistoryManagerLib
             try
             {
                 //Find the node of this file
-                string lastAttribute = string.Format(item.Filename.Contains("'") ? "FaxHistorys/HistoryManager/FaxItem[@Filename=\"{0}\"]" : "FaxHistorys/HistoryManager/FaxItem[@Filename='{0}']", item.Filename);
+                string xpath = string.Format(item.Filename.Contains("'") ? "FaxHistorys/HistoryManager/FaxItem[@Filename=\"{0}\"]" : "FaxHistorys/HistoryManager/FaxItem[@Filename='{0}']", item.Filename);
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
                 doc.Load(_path);
-                XmlNode attributenode = doc.SelectSingleNode(lastAttribute);
+                XmlNode attributenode = doc.SelectSingleNode(xpath);
                 if (attributenode == null)
                 {
                     XmlElement parentnode = (XmlElement)doc.SelectSingleNode("FaxHistorys/HistoryManager");
@@ -641,11 +641,11 @@ namespace FaxHistoryManagerLib
                         }
                     }
                     //UserName Node
-                    XmlElement chileNode = doc.CreateElement(XMLNodeConst.UserNode);
-                    xe.AppendChild(chileNode);
-                    chileNode.SetAttribute(XMLNodeConst.UserName, Environment.UserName);
-                    chileNode.SetAttribute(XMLNodeConst.UnRead, item.UnRead.ToString());
-                    chileNode.SetAttribute(XMLNodeConst.Flag, item.Flag.ToString());
+                    XmlElement userNode = doc.CreateElement(XMLNodeConst.UserNode);
+                    xe.AppendChild(userNode);
+                    userNode.SetAttribute(XMLNodeConst.UserName, Environment.UserName);
+                    userNode.SetAttribute(XMLNodeConst.UnRead, item.UnRead.ToString());
+                    userNode.SetAttribute(XMLNodeConst.Flag, item.Flag.ToString());
                 }
 
                 SaveXml(_path, doc);
@@ -675,18 +675,18 @@ namespace FaxHistoryManagerLib
             FaxHistoryManager manager = new FaxHistoryManager();
             manager.InitHistory(_path);
             
-            bool outdate = true;
+            bool notFound = true;
             foreach (FaxItem item in manager.Manager.History)
             {
                 if (item.Filename == filename)
                 {
                     manager.DelFaxItem(item);
-                    outdate = false;
+                    notFound = false;
                     break;
                 }
             }
             //Delete node
-            if (!outdate)
+            if (!notFound)
             {
                 string xpath = string.Format(filename.Contains("'") ? "FaxHistorys/HistoryManager/FaxItem[@Filename=\"{0}\"]" : "FaxHistorys/HistoryManager/FaxItem[@Filename='{0}']", filename);
                 XmlDocument doc = new XmlDocument();
@@ -768,13 +768,13 @@ namespace FaxHistoryManagerLib
             try
             {
                 //Add Everyone and Users full control of the file.
-                FileInfo kk = new FileInfo(path);
-                System.Security.AccessControl.FileSecurity fSecurity = kk.GetAccessControl();
+                FileInfo fileInfo = new FileInfo(path);
+                System.Security.AccessControl.FileSecurity fSecurity = fileInfo.GetAccessControl();
                 System.Security.Principal.SecurityIdentifier worldSid = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null);
                 System.Security.Principal.SecurityIdentifier sid = new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinUsersSid, null);
                 fSecurity.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(worldSid, System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
                 fSecurity.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(sid, System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-                kk.SetAccessControl(fSecurity);
+                fileInfo.SetAccessControl(fSecurity);
             }
             catch
             {

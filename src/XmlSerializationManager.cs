@@ -64,19 +64,19 @@ namespace FaxHistoryManagerLib
                         string err = ex.Message;
 
                         string fileName = Path.GetFileNameWithoutExtension(filePath);
-                        string bPath = Path.Combine(Path.GetDirectoryName(filePath), fileName + "_bk" + Path.GetExtension(filePath));
+                        string backupPath = Path.Combine(Path.GetDirectoryName(filePath), fileName + "_bk" + Path.GetExtension(filePath));
                         fileStream.Close();
-                        return Xml2Object(bPath, type);
+                        return Xml2Object(backupPath, type);
                     }
                 }
                 //Backup檔  改掉檔名並修改權限
                 if (Path.GetFileNameWithoutExtension(filePath).EndsWith("_bk"))
                 {
-                    string xPath = filePath.Remove(filePath.Length - Path.GetExtension(filePath).Length - 3, 3);
-                    File.Delete(xPath);
-                    File.Copy(filePath, xPath, true);
-                    File.SetAttributes(xPath, FileAttributes.Normal);
-                    new ModifyFaxHistory(xPath).SetEveryone(xPath);
+                    string mainPath = filePath.Remove(filePath.Length - Path.GetExtension(filePath).Length - 3, 3);
+                    File.Delete(mainPath);
+                    File.Copy(filePath, mainPath, true);
+                    File.SetAttributes(mainPath, FileAttributes.Normal);
+                    new ModifyFaxHistory(mainPath).SetEveryone(mainPath);
                 }
                 return obj;
             }
