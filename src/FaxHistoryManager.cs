@@ -346,8 +346,6 @@ namespace FaxHistoryManagerLib
                     bool unReadbool = true;
                     bool flagbool = false;
 
-                    string username, password;
-                    
                     while (reader.HasAttributes)
                     {
                         if (reader.Name == XMLNodeConst.Image)
@@ -356,8 +354,6 @@ namespace FaxHistoryManagerLib
                         }
                         else if (reader.Name == XMLNodeConst.UserNode && reader.GetAttribute(XMLNodeConst.UserName) == Environment.UserName)
                         {
-                            username = reader.GetAttribute(XMLNodeConst.SharePointServerUserName);
-                            password = reader.GetAttribute(XMLNodeConst.Password);
                             unread = reader.GetAttribute(XMLNodeConst.UnRead);
                             if (!unread.ToUpper().Equals("TRUE"))
                             {
@@ -474,9 +470,8 @@ namespace FaxHistoryManagerLib
                 result = true;
 
             }
-            catch (Exception ex)
+            catch
             {
-                string err = ex.Message;
                 result = false;
             }
             return result;
@@ -529,9 +524,8 @@ namespace FaxHistoryManagerLib
                 SaveXml(_path, doc);
 
             }
-            catch (Exception ex)
+            catch
             {
-                string err = ex.Message;
             }
         }
 
@@ -575,9 +569,8 @@ namespace FaxHistoryManagerLib
 
                 SetEveryone(_bpath);
             }
-            catch (Exception ex)
+            catch
             {
-                string err = ex.Message;
             }
         }
 
@@ -659,9 +652,8 @@ namespace FaxHistoryManagerLib
                 SetEveryone(_bpath);
 
             }
-            catch (Exception ex)
+            catch
             {
-                string err = ex.Message;
             }
         }
 

@@ -21,15 +21,7 @@ namespace FaxHistoryManagerLib
                 XmlSerializer serializer = new XmlSerializer(obj.GetType());
                 serializer.UnknownNode += new XmlNodeEventHandler(serializer_unKnownNode);
                 serializer.UnknownAttribute += new XmlAttributeEventHandler(serializer_unKnownAttribute);
-                try
-                {
-                    serializer.Serialize(writer, obj);
-                }
-                catch (System.InvalidOperationException e)
-                {
-                    string message = e.Message;
-                    throw;
-                }
+                serializer.Serialize(writer, obj);
             }
         }
 
@@ -59,10 +51,8 @@ namespace FaxHistoryManagerLib
                     {
                         obj = serializer.Deserialize(fileStream);
                     }
-                    catch (System.InvalidOperationException ex)
+                    catch (System.InvalidOperationException)
                     {
-                        string err = ex.Message;
-
                         string fileName = Path.GetFileNameWithoutExtension(filePath);
                         string backupPath = Path.Combine(Path.GetDirectoryName(filePath), fileName + "_bk" + Path.GetExtension(filePath));
                         fileStream.Close();
@@ -80,7 +70,7 @@ namespace FaxHistoryManagerLib
                 }
                 return obj;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 if (retries <= 0)
                     return null;
