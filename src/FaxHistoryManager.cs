@@ -240,7 +240,7 @@ namespace FaxHistoryManagerLib
     /// 傳真歷史紀錄Systax類別
     /// FaxHistorys包含一個項目 FaxItem
     /// </summary>
-    [XmlRoot("FaxHistorys")]
+    [XmlRoot(XMLNodeConst.XmlRoot)]
     public class FaxHistorys : IXmlSerializable
     {
 
@@ -305,7 +305,7 @@ namespace FaxHistoryManagerLib
             if (isempty)
                 return;
 
-            reader.ReadStartElement("HistoryManager");
+            reader.ReadStartElement(XMLNodeConst.XmlHistoryManagerElement);
 
             while (reader.HasAttributes)
             {
@@ -515,11 +515,11 @@ namespace FaxHistoryManagerLib
                     XmlNode node = doc.SelectSingleNode(path);
                     if (node == null)
                         continue;
-                    XmlElement xe = doc.CreateElement("User");
+                    XmlElement xe = doc.CreateElement(XMLNodeConst.UserNode);
                     node.AppendChild(xe);
-                    xe.SetAttribute("Name", Environment.UserName);
-                    xe.SetAttribute("UnRead", true.ToString());
-                    xe.SetAttribute("Flag", false.ToString());
+                    xe.SetAttribute(XMLNodeConst.UserName, Environment.UserName);
+                    xe.SetAttribute(XMLNodeConst.UnRead, true.ToString());
+                    xe.SetAttribute(XMLNodeConst.Flag, false.ToString());
                 }
                 SaveXml(_path, doc);
 
@@ -586,9 +586,9 @@ namespace FaxHistoryManagerLib
             {
                 XmlDeclaration firstNode = newDoc.CreateXmlDeclaration("1.0", "utf-8", null);
                 newDoc.AppendChild(firstNode);
-                XmlElement root = newDoc.CreateElement("FaxHistorys");
+                XmlElement root = newDoc.CreateElement(XMLNodeConst.XmlRoot);
                 newDoc.AppendChild(root);
-                XmlElement xe = newDoc.CreateElement("HistoryManager");
+                XmlElement xe = newDoc.CreateElement(XMLNodeConst.XmlHistoryManagerElement);
                 root.AppendChild(xe);
                 SaveXml(_path, newDoc);
             }
